@@ -141,6 +141,39 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 	    }
 
+	    private unsafe int SignAllParts(Package package, HWND__ * parentHwnd, bool resign)
+	    {
+
+            if (m_SigningCertificate == null)
+            {
+                Trace.WriteLine("No signing certificate yet, selecting one");
+                int hr = CertSelectAndStore(parentHwnd);
+                if (hr != 0)
+                {
+                    GC.KeepAlive(this);
+                    return hr;
+                }
+            }
+
+            PackageDigitalSignatureManager dsManager = new PackageDigitalSignatureManager(package);
+
+            if (resign)
+            {
+                Trace.WriteLine("Removing existing signatures");
+                dsManager.RemoveAllSignatures();
+            }
+
+            List<Uri> partsToSign = new List<Uri>();
+            foreach (PackagePart p in package.GetParts())
+                partsToSign.Add(p.Uri);
+
+            Trace.WriteLine("Signing parts: " + partsToSign.Count);
+            dsManager.Sign(partsToSign, m_SigningCertificate);
+
+            GC.KeepAlive(this);
+            return 0;
+	    }
+
 
 
 
