@@ -49,7 +49,7 @@ namespace System.IO.Packaging
             }
         }
 
-        public PackageDigitalSignature Sign(IEnumerable<Uri> parts, X509Certificate2 certificate)
+        public void Sign(IEnumerable<Uri> parts, X509Certificate2 certificate)
         {
             PackagePart origin = OriginParts().FirstOrDefault();
             if (origin == null)
@@ -78,7 +78,6 @@ namespace System.IO.Packaging
             using (Stream stream = signaturePart.GetStream(FileMode.Create))
                 document.Save(stream);
             origin.CreateRelationship(signaturePart.Uri, TargetMode.Internal, SignatureRelationshipTypes + "signature");
-            return new PackageDigitalSignature(_package, signaturePart);
         }
 
         public void RemoveAllSignatures()
