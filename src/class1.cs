@@ -786,7 +786,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    public int _processValidationErrorFlag(Enum flags)
 	    {
 
-		    int validationResultFlags = (int)((X509ChainStatusFlags)flags);
+		    int validationResultFlags = 0;
 		    X509ChainStatusFlags verifiedFlags = (X509ChainStatusFlags) flags;
 
 		    if ((verifiedFlags & X509ChainStatusFlags.UntrustedRoot)!=0)  

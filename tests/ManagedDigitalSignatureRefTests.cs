@@ -128,7 +128,7 @@ public unsafe class ManagedDigitalSignatureRefTests : IDisposable
             Assert.Equal(0, wrapper.GetCertificate(file));
             Assert.True(wrapper.CheckCertificateExists());
             Assert.True(wrapper.GetSignatureValid());
-            Assert.Equal(1, wrapper.GetValidationFlag() & 1); // self-signed: no trusted root
+            Assert.Equal(1, wrapper.GetValidationFlag()); // self-signed: untrusted root alone
             Assert.Equal(0, wrapper.DisplayExistingCertificate(null));
 
             ChangeDocument();
