@@ -75,9 +75,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    
 	private void RemoveTraceListener()
 	    {
-		TextWriterTraceListener tmpmListener = mListener;
-
-		Trace.Listeners.Remove(tmpmListener);
+		Trace.Listeners.Remove(mListener);
 
         GC.KeepAlive(this);	   
 	   }
@@ -88,11 +86,9 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 	    int hr = 0;
 
-            String xzfilename;
-
             Trace.WriteLine("Opening Package");
 
-            xzfilename = new string(zfilename);
+            String xzfilename = new string(zfilename);
 
             ZipPackage package = null;
 
@@ -185,9 +181,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    public unsafe int ValidatePackageSignature(char * zfilename)
 	    {
 
-            String xzfilename;
-
-            xzfilename = new string(zfilename);
+            String xzfilename = new string(zfilename);
 
             ZipPackage package = null;
 
@@ -272,10 +266,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 	    if (cert != null)
 	    {
-		    X509Certificate2 certificate = new X509Certificate2();
-		    certificate = cert;
-
-		    X509Certificate2UI.DisplayCertificate(certificate);
+		    X509Certificate2UI.DisplayCertificate(cert);
             GC.KeepAlive(this);
 		    return 0;
 	    }
@@ -305,9 +296,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    {
 	    int hr = 0;
 
-            String xzfilename;
-
-            xzfilename = new string(zfilename);
+            String xzfilename = new string(zfilename);
 
             ZipPackage package = null;
 
@@ -399,9 +388,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
                             Trace.WriteLine("Verifying certificate");
 
-                            Enum validationFlags = null;
-
-                            validationFlags = PackageDigitalSignatureManager.VerifyCertificate(m_Certificate);
+                            Enum validationFlags = PackageDigitalSignatureManager.VerifyCertificate(m_Certificate);
 
                             if (!validationFlags.Equals(X509ChainStatusFlags.NoError))
                             {
@@ -457,14 +444,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 	    public bool CheckCertificateExists()
 	    {
-	    bool blCertExists = false;
-
-            if (m_Certificate==null)
-                blCertExists=false;
-            else
-                blCertExists=true;
-
-            return blCertExists;
+            return m_Certificate != null;
 	    }
 
 
@@ -484,9 +464,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    public unsafe int DisplayPackageCertificate(char * zfilename, HWND__ * parentHwnd)
 	    {
 
-            String xzfilename;
-
-            xzfilename = new string(zfilename);
+            String xzfilename = new string(zfilename);
 
             ZipPackage package = null;
 
