@@ -88,13 +88,13 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
             Trace.WriteLine("Opening Package");
 
-            String xzfilename = new string(zfilename);
+            String filename = new string(zfilename);
 
             ZipPackage package = null;
 
             try
             {
-                package = (ZipPackage)Package.Open(xzfilename, FileMode.Open);
+                package = (ZipPackage)Package.Open(filename, FileMode.Open);
             }
             catch (Exception e)
             {
@@ -181,14 +181,14 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    public unsafe int ValidatePackageSignature(char * zfilename)
 	    {
 
-            String xzfilename = new string(zfilename);
+            String filename = new string(zfilename);
 
             ZipPackage package = null;
 
             try
             {
                 Trace.WriteLine("ValidatePackageSignature, opening package");
-                package = (ZipPackage)Package.Open(xzfilename, FileMode.Open, FileAccess.Read);
+                package = (ZipPackage)Package.Open(filename, FileMode.Open, FileAccess.Read);
                 if (package == null)
                 {
                     return -4;
@@ -296,14 +296,14 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    {
 	    int hr = 0;
 
-            String xzfilename = new string(zfilename);
+            String filename = new string(zfilename);
 
             ZipPackage package = null;
 
             try
             {
                 Trace.WriteLine("GetCertificate, opening package");
-                package = (ZipPackage)Package.Open(xzfilename, FileMode.Open, FileAccess.Read);
+                package = (ZipPackage)Package.Open(filename, FileMode.Open, FileAccess.Read);
                 if (package == null)
                 {
                     Trace.WriteLine("ZipPackage returned null");
@@ -321,12 +321,12 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                 return -4;
             }
 
-            int partsPrior = 0;
+            int totalParts = 0;
 
 
 
             foreach (PackagePart p in package.GetParts())
-                ++partsPrior;
+                ++totalParts;
 
             try
             {
@@ -366,15 +366,15 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                         // see if the file has been changed
                         if (m_signatureValid == true)
                         {
-                            int partsAfter = signature.SignedParts.Count;
+                            int signedParts = signature.SignedParts.Count;
 
-                            Trace.WriteLine("Checking part count: total=" + partsPrior);
-                            Trace.WriteLine("Checking part count: signed=" + partsAfter);
+                            Trace.WriteLine("Checking part count: total=" + totalParts);
+                            Trace.WriteLine("Checking part count: signed=" + signedParts);
 
                             // How many parts were added since signing?  Since there are some [content types
                             // and special parts added since signing (thumbnails, relationships... ), be
                             // somewhat lenient.
-                            if (partsPrior > (partsAfter + 5))
+                            if (totalParts > (signedParts + 5))
                                 m_signatureValid = false;
                         }
 
@@ -464,14 +464,14 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	    public unsafe int DisplayPackageCertificate(char * zfilename, HWND__ * parentHwnd)
 	    {
 
-            String xzfilename = new string(zfilename);
+            String filename = new string(zfilename);
 
             ZipPackage package = null;
 
             try
             {
                 Trace.WriteLine("DisplayPackageCertificate, opening package");
-                package = (ZipPackage)Package.Open(xzfilename, FileMode.Open, FileAccess.Read);
+                package = (ZipPackage)Package.Open(filename, FileMode.Open, FileAccess.Read);
                 if (package == null)
                 {
                     Trace.WriteLine("ZipPackage returned -1");
@@ -553,13 +553,13 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                 X509Certificate2Collection certCollection = store.Certificates;
                 if (certCollection != null && certCollection.Count > 0) {
                    DateTime dt = DateTime.Now;
-                   X509Certificate2Collection col1 = certCollection.Find(X509FindType.FindByTimeValid, dt, false);
+                   X509Certificate2Collection timeValidCollection = certCollection.Find(X509FindType.FindByTimeValid, dt, false);
 
-                   if (col1 != null && col1.Count > 0) {
+                   if (timeValidCollection != null && timeValidCollection.Count > 0) {
 
                     Trace.WriteLine("Checking certificates for private key");
                     X509Certificate2Collection checkedCollection = new X509Certificate2Collection();
-                    foreach(X509Certificate2 cert in col1)
+                    foreach(X509Certificate2 cert in timeValidCollection)
                     {
                         if(cert.HasPrivateKey == true)
                         {
@@ -567,7 +567,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                             checkedCollection.Add(cert);
                         }
 
-                    }//for each(X509Certificate2 cert in col1)
+                    }//for each(X509Certificate2 cert in timeValidCollection)
 
                     if (checkedCollection.Count == 0)
                     {
@@ -580,13 +580,13 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 		            IntPtr handle = new IntPtr((void*)parentHwnd);
 
-		                X509Certificate2Collection col2 = X509Certificate2UI.SelectFromCollection(checkedCollection, m_title, m_msg, X509SelectionFlag.SingleSelection, handle);
+		                X509Certificate2Collection selectedCollection = X509Certificate2UI.SelectFromCollection(checkedCollection, m_title, m_msg, X509SelectionFlag.SingleSelection, handle);
 
-		                if (col2 != null && col2.Count > 0) 
+		                if (selectedCollection != null && selectedCollection.Count > 0) 
 		                {
                        Console.WriteLine("Number of certificates: {0}{1}",
-                        col2.Count, Environment.NewLine);
-                       foreach(X509Certificate2 x509 in col2)
+                        selectedCollection.Count, Environment.NewLine);
+                       foreach(X509Certificate2 x509 in selectedCollection)
                            {
                            certSelected = x509;
                            m_SigningCertificate = certSelected;
@@ -601,7 +601,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                         store.Close();
                         GC.KeepAlive(this);
                         return null;
-               } // if (col1 != null && col1.Count > 0)
+               } // if (timeValidCollection != null && timeValidCollection.Count > 0)
                else {
                         *pError = -3;
                         store.Close();
@@ -645,13 +645,13 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                 X509Certificate2Collection certCollection = store.Certificates;
                 if (certCollection != null && certCollection.Count > 0) {
                    DateTime dt = DateTime.Now;
-                   X509Certificate2Collection col1 = certCollection.Find(X509FindType.FindByTimeValid, dt, false);
+                   X509Certificate2Collection timeValidCollection = certCollection.Find(X509FindType.FindByTimeValid, dt, false);
 
-                   if (col1 != null && col1.Count > 0) {
+                   if (timeValidCollection != null && timeValidCollection.Count > 0) {
 
                     Trace.WriteLine("Checking certificates for private key");
                     X509Certificate2Collection checkedCollection = new X509Certificate2Collection();
-                    foreach(X509Certificate2 cert in col1)
+                    foreach(X509Certificate2 cert in timeValidCollection)
                     {
                         if(cert.HasPrivateKey == true)
                         {
@@ -659,7 +659,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                             checkedCollection.Add(cert);
                         }
 
-                    }//for each(X509Certificate2 cert in col1)
+                    }//for each(X509Certificate2 cert in timeValidCollection)
 
                     if (checkedCollection.Count == 0)
                     {
@@ -671,13 +671,13 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 		            IntPtr handle = new IntPtr((void*)parentHwnd);
 
-		            X509Certificate2Collection col2 = X509Certificate2UI.SelectFromCollection(checkedCollection, m_title, m_msg, X509SelectionFlag.SingleSelection, handle);
+		            X509Certificate2Collection selectedCollection = X509Certificate2UI.SelectFromCollection(checkedCollection, m_title, m_msg, X509SelectionFlag.SingleSelection, handle);
 
-		            if (col2 != null && col2.Count > 0) 
+		            if (selectedCollection != null && selectedCollection.Count > 0) 
 		               {
                        Console.WriteLine("Number of certificates: {0}{1}",
-                        col2.Count, Environment.NewLine);
-                       foreach(X509Certificate2 x509 in col2)
+                        selectedCollection.Count, Environment.NewLine);
+                       foreach(X509Certificate2 x509 in selectedCollection)
                            {
                            m_SigningCertificate = x509;
                            break;
@@ -689,7 +689,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
                     store.Close();
                     GC.KeepAlive(this);
                     return -1;
-               } // if (col1 != null && col1.Count > 0)
+               } // if (timeValidCollection != null && timeValidCollection.Count > 0)
                else {
                         store.Close();
                     GC.KeepAlive(this);
